@@ -5,7 +5,6 @@ using System.Xml;
 using System.Text;
 using DorsaVia;
 using GPSmeter_core.Controls;
-using GPSmeter_core.Dialogs;
 using System.Reflection;
 
 namespace GPSmeter_core
@@ -100,7 +99,7 @@ namespace GPSmeter_core
 		/// </summary>
 		public enum SpeedUnits { KilometersPerHour, KilometersPerSecond, Knots,
 									StatuteMilesPerHour, FeetPerSecond, MetersPerSecond,
-									MinutesPerKilometer, MinutesPerMile}
+									MinutesPerKilometer, MinutesPerMile, NMPerHour}
 		public static SpeedUnits SpeedUnit = SpeedUnits.KilometersPerHour;
 
 

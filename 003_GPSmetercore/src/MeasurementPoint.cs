@@ -1,7 +1,6 @@
 using System;
 using GeoFramework;
 using GeoFramework.Gps;
-using GeoFramework.Gps.PocketPC;
 
 namespace GPSmeter_core
 {

@@ -6,9 +6,6 @@ using System.Collections.Generic;
 using OpenNETCF.WindowsCE;
 using System.IO;
 using System.Windows.Forms;
-using MASPware;
-using GeoFramework.PocketPC;
-using OpenNETCF.Windows.Forms;
 
 namespace GPSmeter_core
 {
