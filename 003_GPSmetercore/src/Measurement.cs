@@ -228,8 +228,8 @@ namespace GPSmeter_core
             double dist2DNew = MeasurementsManager.CalculateDistance2D(mp.Latitude.DecimalDegrees, mp.Longitude.DecimalDegrees, mpLast.Latitude.DecimalDegrees, mpLast.Longitude.DecimalDegrees);
             double dist3DNew = MeasurementsManager.CalculateDistance3D(mp.Latitude.DecimalDegrees, mp.Longitude.DecimalDegrees, mp.Altitude.ToMeters().Value, mpLast.Latitude.DecimalDegrees, mpLast.Longitude.DecimalDegrees, mpLast.Altitude.ToMeters().Value);
 
-            Distance3D += new GeoFramework.Distance(dist2DNew, GeoFramework.DistanceUnit.Meters);
-            Distance2D += new GeoFramework.Distance(dist3DNew, GeoFramework.DistanceUnit.Meters);
+            Distance2D += new GeoFramework.Distance(dist2DNew, GeoFramework.DistanceUnit.Meters);
+            Distance3D += new GeoFramework.Distance(dist3DNew, GeoFramework.DistanceUnit.Meters);
             // Each point stores a copy of the totals up to and including itself.
             mp.Distance2D = new GeoFramework.Distance(Distance2D.Value, Distance2D.Units);
             mp.Distance3D = new GeoFramework.Distance(Distance3D.Value, Distance3D.Units);
@@ -291,8 +291,8 @@ namespace GPSmeter_core
                 double dist2DNew = MeasurementsManager.CalculateDistance2D(mpCurrent.Latitude.DecimalDegrees, mpCurrent.Longitude.DecimalDegrees, mpLast.Latitude.DecimalDegrees, mpLast.Longitude.DecimalDegrees);
                 double dist3DNew = MeasurementsManager.CalculateDistance3D(mpCurrent.Latitude.DecimalDegrees, mpCurrent.Longitude.DecimalDegrees, mpCurrent.Altitude.ToMeters().Value, mpLast.Latitude.DecimalDegrees, mpLast.Longitude.DecimalDegrees, mpLast.Altitude.ToMeters().Value);
 
-                Distance3D += new GeoFramework.Distance(dist2DNew, GeoFramework.DistanceUnit.Meters);
-                Distance2D += new GeoFramework.Distance(dist3DNew, GeoFramework.DistanceUnit.Meters);
+                Distance2D += new GeoFramework.Distance(dist2DNew, GeoFramework.DistanceUnit.Meters);
+                Distance3D += new GeoFramework.Distance(dist3DNew, GeoFramework.DistanceUnit.Meters);
                 mpCurrent.Distance2D = new GeoFramework.Distance(Distance2D.Value, Distance2D.Units);
                 mpCurrent.Distance3D = new GeoFramework.Distance(Distance3D.Value, Distance3D.Units);
 

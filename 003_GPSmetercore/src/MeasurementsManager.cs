@@ -512,7 +512,7 @@ namespace GPSmeter_core
             switch (ConfigManager.SpeedUnit)
             {
                 case ConfigManager.SpeedUnits.FeetPerSecond:
-                    return String.Format("{0:F1}", spd.ToFeetPerSecond()) + " ft/s";
+                    return String.Format("{0:F1}", spd.ToFeetPerSecond().Value) + " ft/s";
 
                 case ConfigManager.SpeedUnits.KilometersPerHour:
                     return String.Format("{0:F1}", spd.ToKilometersPerHour().Value) + " km/h";
@@ -1083,17 +1083,11 @@ namespace GPSmeter_core
         }
         private static string ConvertToEightLength(double val)
         {
-            // The same scheme with six decimals, giving 9 characters: 7.5 becomes "07.500000". The
-            // leading "00" keeps only two integer digits, so 123.4 loses its hundreds.
+            // At least two integer digits and six decimals, keeping sign and hundreds: 7.5 becomes
+            // "07.500000" and -122.4 "-122.400000".
             val = Math.Round(val, 6);
 
-            string str = "00" + val + "000000";
-            str = str.Replace(",", ".");
-            if (str.IndexOf(".") == -1)
-                str = "00" + val + ".000000";
-
-            str = str.Substring(str.IndexOf(".") - 2, 9);
-            return str;
+            return val.ToString("00.000000", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         //Calculation of distance

@@ -245,11 +245,10 @@ namespace GPSmeter_core
 								// overwrite the values of the next placemark.
 								if(!isplacemark) continue;
 								try{
-									// KML lists coordinates as longitude,latitude,altitude; here
-									// index 0 is read as latitude and index 1 as longitude.
+									// KML lists coordinates as longitude,latitude,altitude.
 									string[] value=reader.Value.Trim().Split(",".ToCharArray());
-									lat=new Latitude(Core.PrepareDoubleFromLoad(value[0]));
-									lon=new Longitude(Core.PrepareDoubleFromLoad(value[1]));
+									lat=new Latitude(Core.PrepareDoubleFromLoad(value[1]));
+									lon=new Longitude(Core.PrepareDoubleFromLoad(value[0]));
 									// When altitude is missing, the exception leaves latitude and
 									// longitude set and alt keeps its previous value.
 									alt=new Distance(Core.PrepareDoubleFromLoad(value[2]),DistanceUnit.Meter);
