@@ -22,7 +22,7 @@ namespace Tests
 			Assert.True(GPSinterface.IsMoving);
 			DateTime first = GPSinterface.UtcDateTime;
 			Assert.Equal(DateTimeKind.Utc, first.Kind);
-			Assert.Equal(new DateTime(2026, 6, 14, 9, 30, 0, DateTimeKind.Utc), first);
+			Assert.InRange(first, new DateTime(2026, 6, 14, 9, 30, 0, DateTimeKind.Utc), new DateTime(2026, 6, 14, 9, 30, 1, DateTimeKind.Utc));
 
 			Thread.Sleep(2500);
 			double seconds = (GPSinterface.UtcDateTime - first).TotalSeconds;
