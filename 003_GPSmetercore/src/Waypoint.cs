@@ -25,11 +25,13 @@ namespace GPSmeter_core
 		/// Waypoint from GPS fix: named by its creation time, described by the position when one
 		/// is known.
 		/// </summary>
-		public Waypoint() : this(GPSinterface.CurrentPosition3D, "", "")
+		public Waypoint() : this(GPSinterface.CurrentPosition3D)
+		{
+		}
+
+		private Waypoint(Position3D fix) : this(fix, "", (fix == null) ? "" : fix.ToString())
 		{
 			Name = Created.ToString();
-			if (GPSinterface.CurrentPosition3D != null)
-				Description = GPSinterface.CurrentPosition3D.ToString();
 		}
 
 		public Waypoint(Position3D position, string name, string description)
