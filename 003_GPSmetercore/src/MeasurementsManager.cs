@@ -352,8 +352,6 @@ namespace GPSmeter_core
 
         static void LoadingThread()
         {
-            isloading = true;
-
             if (Directory.Exists(pathToLoad))
             {
                 // The list is replaced before files are read, so readers during loading see a
@@ -383,6 +381,8 @@ namespace GPSmeter_core
         {
             // The path is kept in a static field because a ThreadStart delegate takes no argument.
             pathToLoad = PathToFolder;
+            // The flag is raised before the thread starts, so a caller polling it at once waits.
+            isloading = true;
 
             myLoadingThread = new Thread(new ThreadStart(LoadingThread));
             myLoadingThread.Priority = ThreadPriority.BelowNormal;
@@ -395,7 +395,6 @@ namespace GPSmeter_core
 
         static void SavingThread()
         {
-            issaving = true;
             // Count is read every pass, so measurements added or removed while saving change what
             // gets saved.
             for (int num = 0; num < Count; num++)
@@ -407,6 +406,7 @@ namespace GPSmeter_core
         static Thread mySavingThread;
         public static void SaveMeasurements()
         {
+            issaving = true;
             mySavingThread = new Thread(new ThreadStart(SavingThread));
             mySavingThread.Priority = ThreadPriority.BelowNormal;
             // Not a background thread, so a running save keeps the process alive until it ends and
@@ -1096,8 +1096,8 @@ namespace GPSmeter_core
         {
             try
             {
-                // Identical points return 0 early; otherwise rounding can push the Acos argument
-                // just above 1, and Acos would then give NaN.
+                // Identical points return 0 early. For points a few centimetres apart rounding can
+                // push the Acos argument just above 1, so it is capped at 1, giving 0 and not NaN.
                 if (lat1 == lat2 && long1 == long2)
                 {
                     return 0;
@@ -1111,11 +1111,11 @@ namespace GPSmeter_core
 
                 // Spherical law of cosines as a dot product of unit vectors, scaled by a fixed
                 // earth radius of 6 378 388 m.
-                double res = Math.Acos(
+                double res = Math.Acos(Math.Min(1.0,
                     Math.Cos(lat1) * Math.Cos(long1) * Math.Cos(lat2) * Math.Cos(long2)
                     + Math.Cos(lat1) * Math.Sin(long1) * Math.Cos(lat2) * Math.Sin(long2)
                     + Math.Sin(lat1) * Math.Sin(lat2)
-                    ) * EARTH_RADIUS;
+                    )) * EARTH_RADIUS;
 
                 return res;
             }
