@@ -47,6 +47,12 @@ namespace Tests
 			Assert.Equal(600, m.Get(2).Distance2D.Value, 1);
 			Assert.Equal("[New] stats 00:05.00s 600 m", m.ToString());
 
+			// Fixes a centimetre apart add a few centimetres at most, not NaN.
+			Measurement still = new Measurement("still", "");
+			still.Add(Wait.Point(47.3823, 8.5417, 400, 0.1, t0));
+			still.Add(Wait.Point(47.3823, 8.5417 + 0.00001 / 60, 400, 0.1, t0.AddSeconds(1)));
+			Assert.InRange(still.Distance2D.Value, 0, 0.1);
+
 			ConfigManager.showgndroutes = false;
 			try
 			{
@@ -67,9 +73,12 @@ namespace Tests
 			for (int i = 0; i < added.Count; i++)
 				m.AddNoRecalculate(added.Get(i));
 			m.RecalculateValues();
+			m.RecalculateValues();
 			Assert.Equal(added.Distance2D.Value, m.Distance2D.Value, 6);
 			Assert.Equal(added.Distance3D.Value, m.Distance3D.Value, 6);
 			Assert.Equal(added.DistanceAltitude.Value, m.DistanceAltitude.Value, 6);
+			Assert.Equal(added.DistanceAltitudePOS.Value, m.DistanceAltitudePOS.Value, 6);
+			Assert.Equal(added.DistanceAltitudeNEG.Value, m.DistanceAltitudeNEG.Value, 6);
 			Assert.Equal(added.MaximumAltitude, m.MaximumAltitude);
 			Assert.Equal(added.MinimumAltitude, m.MinimumAltitude);
 		}
@@ -112,6 +121,18 @@ namespace Tests
 				Assert.Equal(m.NoMoveTime, back.NoMoveTime);
 				Assert.Equal(m.Distance2D.Value, back.Distance2D.Value, 6);
 				Assert.Equal(m.Distance3D.Value, back.Distance3D.Value, 6);
+
+				// After an unload the header loads again.
+				m.Save(file, true, true);
+				m.MPStatusCounter = 0;
+				m.Load(file);
+				Assert.True(Wait.Until(() => m.MPStatusCounter == 3 && m.Status == Measurement.MeasurementStatus.Unloaded));
+
+				// A save that cannot write keeps the measurement changed and its points in memory.
+				Measurement unsaved = Walk("unsaved");
+				unsaved.Save(Path.Combine(folder, "missing", "walk.msr"), true, true);
+				Assert.True(unsaved.Changed);
+				Assert.Equal(3, unsaved.Count);
 
 				// The manager finds the file, and removing the measurement deletes it.
 				MeasurementsManager.LoadMeasurements(folder);

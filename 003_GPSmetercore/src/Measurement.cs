@@ -273,7 +273,7 @@ namespace GPSmeter_core
                     mpLast = myPoints[i];
                     MinimumAltitude = MaximumAltitude = mpLast.Altitude;
                     MinimumSpeed = MaximumSpeed = GeoFramework.Speed.AtRest;
-                    DistanceAltitude = Distance3D = Distance2D = GeoFramework.Distance.Empty;
+                    DistanceAltitude = DistanceAltitudePOS = DistanceAltitudeNEG = Distance3D = Distance2D = GeoFramework.Distance.Empty;
                 }
                 else
                     mpLast = myPoints[i - 1];
@@ -414,12 +414,13 @@ namespace GPSmeter_core
             // The status is set and restored through the field, so entering or leaving Exporting
             // never starts a save.
             MeasurementStatus oldStatus = this.Status;
+            StreamWriter sw = null;
             try
             {
                 this.myStatus = MeasurementStatus.Exporting;
                 statusChanged = true;
                 MPStatusCounter = 0;
-                StreamWriter sw = new StreamWriter(exportFilename, false, Encoding.Default);
+                sw = new StreamWriter(exportFilename, false, Encoding.Default);
                 // Double quotes inside the name and description become apostrophes so that each
                 // field stays one quoted value. Columns are separated by semicolons.
                 sw.WriteLine("\"" + Name.Replace("\"", "'") + "\"");
@@ -432,7 +433,11 @@ namespace GPSmeter_core
                 }
                 sw.Close();
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                try { if (sw != null) sw.Close(); }
+                catch (Exception) { }
+            }
             this.myStatus = oldStatus;
             this.statusChanged = true;
         }
@@ -440,12 +445,13 @@ namespace GPSmeter_core
         private void ToGPX()
         {
             MeasurementStatus oldStatus = this.Status;
+            XmlTextWriter xtw = null;
             try
             {
                 this.myStatus = MeasurementStatus.Exporting;
                 statusChanged = true;
                 MPStatusCounter = 0;
-                XmlTextWriter xtw = new XmlTextWriter(exportFilename, System.Text.Encoding.UTF8);
+                xtw = new XmlTextWriter(exportFilename, System.Text.Encoding.UTF8);
                 xtw.WriteStartElement("gpx");
                 xtw.WriteAttributeString("version", "1.1");
                 xtw.WriteAttributeString("creator", "Fabrikam GPSmeter Professional Edition");
@@ -476,7 +482,11 @@ namespace GPSmeter_core
                 xtw.WriteEndElement();
                 xtw.Close();
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                try { if (xtw != null) xtw.Close(); }
+                catch (Exception) { }
+            }
             this.myStatus = oldStatus;
             this.statusChanged = true;
         }
@@ -484,12 +494,13 @@ namespace GPSmeter_core
         private void ToKML()
         {
             MeasurementStatus oldStatus = this.Status;
+            XmlTextWriter xtw = null;
             try
             {
                 this.myStatus = MeasurementStatus.Exporting;
                 statusChanged = true;
                 MPStatusCounter = 0;
-                XmlTextWriter xtw = new XmlTextWriter(exportFilename, System.Text.Encoding.UTF8);
+                xtw = new XmlTextWriter(exportFilename, System.Text.Encoding.UTF8);
                 xtw.WriteStartElement("kml");
                 xtw.WriteAttributeString("xmlns", "http://earth.google.com/kml/2.1");
                 xtw.WriteStartElement("Folder");
@@ -501,11 +512,14 @@ namespace GPSmeter_core
                 xtw.WriteElementString("name", LanguageManager.GetText("Route"));
                 xtw.WriteStartElement("LookAt");
                 // The camera is placed above the first point. The range is that point's altitude
-                // plus 300 m, so 450 m for a start at 150 m.
-                xtw.WriteElementString("longitude", Get(0).Longitude.DecimalDegrees + "");
-                xtw.WriteElementString("latitude", Get(0).Latitude.DecimalDegrees + "");
-                xtw.WriteElementString("altitude", Get(0).Altitude.ToMeters().Value + "");
-                xtw.WriteElementString("range", (Get(0).Altitude.ToMeters().Value + 300) + "");
+                // plus 300 m, so 450 m for a start at 150 m. Without points it stays empty.
+                if (Count > 0)
+                {
+                    xtw.WriteElementString("longitude", Get(0).Longitude.DecimalDegrees + "");
+                    xtw.WriteElementString("latitude", Get(0).Latitude.DecimalDegrees + "");
+                    xtw.WriteElementString("altitude", Get(0).Altitude.ToMeters().Value + "");
+                    xtw.WriteElementString("range", (Get(0).Altitude.ToMeters().Value + 300) + "");
+                }
                 xtw.WriteEndElement();
 
                 xtw.WriteStartElement("Style");
@@ -541,7 +555,11 @@ namespace GPSmeter_core
                 xtw.WriteEndElement();
                 xtw.Close();
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                try { if (xtw != null) xtw.Close(); }
+                catch (Exception) { }
+            }
             this.myStatus = oldStatus;
             this.statusChanged = true;
         }
@@ -628,11 +646,11 @@ namespace GPSmeter_core
                     }
                     // A full load resets every statistic because Add accumulates them again from
                     // the points. A header-only load drops only the points and keeps the values
-                    // read from the header.
+                    // read from the header; after an unload the list is null, so a new one is made.
                     if (loadFull)
                         Clear();
                     else
-                        myPoints.Clear();
+                        myPoints = new List<MeasurementPoint>();
 
                     bool breakWhile = false;
                     while (!breakWhile && (line = sr.ReadLine()) != null)
@@ -740,7 +758,7 @@ namespace GPSmeter_core
             {
                 // Any failure in file access leaves an empty, unloaded measurement rather than a
                 // partly filled one.
-                myPoints.Clear();
+                myPoints = new List<MeasurementPoint>();
                 Status = MeasurementStatus.Unloaded;
             }
             Changed = false;
@@ -780,11 +798,13 @@ namespace GPSmeter_core
         /// Writes the measurement file on the calling thread of Save and sets the status back when
         /// done. The status current before saving is stored in the file, not Saving. When nothing
         /// has Changed, no file is written, but the status is still restored and the flag is still
-        /// raised.
+        /// raised. When writing fails, the measurement stays Changed and is not unloaded.
         /// </summary>
         private void SaveRunner()
         {
             MeasurementStatus measoldStatus = Status;
+            bool failed = false;
+            StreamWriter sw = null;
             if (Changed)
             {
                 try
@@ -794,7 +814,7 @@ namespace GPSmeter_core
                     // true, a later Save will write again even if nothing else changed.
                     Status = MeasurementStatus.Saving;
                     MPStatusCounter = 0;
-                    StreamWriter sw = new StreamWriter(DBFilename, false, Encoding.Unicode);
+                    sw = new StreamWriter(DBFilename, false, Encoding.Unicode);
                     sw.WriteLine("'MEASUREMENT'");
                     sw.WriteLine("'name';'" + Core.PrepareForSave(Name) + "'");
                     sw.WriteLine("'description';'" + Core.PrepareForSave(Description) + "'");
@@ -820,9 +840,14 @@ namespace GPSmeter_core
                     sw.WriteLine("'points';'" + sb.ToString().Trim() + "'");
                     sw.Close();
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    failed = true;
+                    try { if (sw != null) sw.Close(); }
+                    catch (Exception) { }
+                }
             }
-            if (unloadAfterSave)
+            if (unloadAfterSave && !failed)
             {
                 // After an unload the point list is null. Clear recreates it, and LoadFull is the
                 // only path that reads the points back in.
@@ -835,7 +860,7 @@ namespace GPSmeter_core
             else
                 myStatus = measoldStatus;
             statusChanged = true;
-            Changed = false;
+            Changed = failed;
         }
 
         public GeoFramework.Speed AverageSpeedOverall
