@@ -45,7 +45,9 @@ namespace Tests
 			Assert.True(Wait.Until(() => File.Exists(w.Filename) && !WaypointsManager.IsSaving));
 
 			WaypointsManager.LoadWaypoints();
-			Assert.True(Wait.Until(() => WaypointsManager.Count == 1 && WaypointsManager.Get(0) != w && !WaypointsManager.IsLoading));
+			Assert.True(Wait.Until(() => !WaypointsManager.IsLoading));
+			Assert.Equal(1, WaypointsManager.Count);
+			Assert.NotSame(w, WaypointsManager.Get(0));
 			Waypoint back = WaypointsManager.Get(0);
 			Assert.Equal("harbour", back.Name);
 			Assert.Equal("near harbour", back.Description);
@@ -68,6 +70,8 @@ namespace Tests
 			Wait.EmptyFolder(Core.WaypointsPath);
 			WaypointsManager.Add(At("harbour", -33.75, 151.25, 12));
 			WaypointsManager.Add(At("summit", 47.0721, 12.6945, 3798));
+			// The first waypoint added stays current while others are added before it.
+			Assert.Equal("harbour", WaypointsManager.CurrentWaypoint.Name);
 			string kml = Path.Combine(Core.Homepath, "waypoints.kml"), gpx = Path.Combine(Core.Homepath, "waypoints.gpx");
 			WaypointsManager.ExportAllTo(kml, Waypoint.Exporters.KML);
 			WaypointsManager.ExportAllTo(gpx, Waypoint.Exporters.GPX);
@@ -77,7 +81,8 @@ namespace Tests
 
 			Empty();
 			WaypointsManager.ImportFromKML(kml);
-			Assert.True(Wait.Until(() => WaypointsManager.Count == 2 && !WaypointsManager.IsImporting));
+			Assert.True(Wait.Until(() => !WaypointsManager.IsImporting));
+			Assert.Equal(2, WaypointsManager.Count);
 			// Placemarks already in the list are skipped.
 			WaypointsManager.ImportFromKML(kml);
 			Thread.Sleep(1000);

@@ -15,24 +15,33 @@ namespace GPSmeter_core
 	{
 		private static List<Waypoint> myWaypoints;
 		/// <summary>
+		/// Guards myWaypoints, which loading, importing and saving threads share with the UI
+		/// </summary>
+		private static object myWaypointsLock=new object();
+		/// <summary>
 		/// Add waypoint from GPS fix
 		/// </summary>
 		public static void Add(){
-			if(myWaypoints==null) myWaypoints=new List<Waypoint>();
-			// New waypoints go to index 0, so every existing index shifts up by one while
-			// CurrentWaypointID keeps its old number.
-			myWaypoints.Insert(0,new Waypoint());
-			// The first waypoint added becomes current; later additions leave the current index
-			// unchanged.
-			if(CurrentWaypointID==-1) CurrentWaypointID=0;
+			lock(myWaypointsLock){
+				if(myWaypoints==null) myWaypoints=new List<Waypoint>();
+				// New waypoints go to index 0, so every existing index shifts up by one, and so does
+				// the current one.
+				if(currentWypID>=0 && currentWypID<myWaypoints.Count) currentWypID++;
+				myWaypoints.Insert(0,new Waypoint());
+				// The first waypoint added becomes current.
+				if(CurrentWaypointID==-1) CurrentWaypointID=0;
+			}
 		}
 		/// <summary>
 		/// Add waypoint from other source
 		/// </summary>
 		public static void Add(Waypoint wyp){
-			if(myWaypoints==null) myWaypoints=new List<Waypoint>();
-			myWaypoints.Insert(0,wyp);
-			if(CurrentWaypointID==-1) CurrentWaypointID=0;
+			lock(myWaypointsLock){
+				if(myWaypoints==null) myWaypoints=new List<Waypoint>();
+				if(currentWypID>=0 && currentWypID<myWaypoints.Count) currentWypID++;
+				myWaypoints.Insert(0,wyp);
+				if(CurrentWaypointID==-1) CurrentWaypointID=0;
+			}
 		}
 
 		/// <summary>
@@ -40,8 +49,10 @@ namespace GPSmeter_core
 		/// </summary>
 		public static int Count{
 			get{
-				if(myWaypoints==null) myWaypoints=new List<Waypoint>();
-				return myWaypoints.Count;
+				lock(myWaypointsLock){
+					if(myWaypoints==null) myWaypoints=new List<Waypoint>();
+					return myWaypoints.Count;
+				}
 			}
 		}
 
@@ -50,13 +61,19 @@ namespace GPSmeter_core
 		/// </summary>
 		/// <param name="index">index</param>
 		public static void RemoveAt(int index){
-			if(IndexExists(index)) {
-				try{
-					// The file is deleted before the list entry; if the delete throws, the entry
-					// stays in the list and the error is swallowed.
-					if(File.Exists(myWaypoints[index].Filename)) File.Delete(myWaypoints[index].Filename);
-					myWaypoints.RemoveAt(index);
-				} catch(Exception){}
+			lock(myWaypointsLock){
+				if(IndexExists(index)) {
+					try{
+						// The file is deleted before the list entry; if the delete throws, the entry
+						// stays in the list and the error is swallowed.
+						if(File.Exists(myWaypoints[index].Filename)) File.Delete(myWaypoints[index].Filename);
+						myWaypoints.RemoveAt(index);
+						// Later indexes shift down by one, and so does the current one; removing the
+						// current waypoint leaves none current.
+						if(index<currentWypID) currentWypID--;
+						else if(index==currentWypID) currentWypID=-1;
+					} catch(Exception){}
+				}
 			}
 		}
 		/// <summary>
@@ -65,8 +82,10 @@ namespace GPSmeter_core
 		/// <param name="index">index</param>
 		/// <returns>Waypoint</returns>
 		public static Waypoint Get(int index){
-			if(IndexExists(index)) return myWaypoints[index];
-			else return null;
+			lock(myWaypointsLock){
+				if(IndexExists(index)) return myWaypoints[index];
+				else return null;
+			}
 		}
 		/// <summary>
 		/// Replace old waypoint with new one
@@ -74,13 +93,20 @@ namespace GPSmeter_core
 		/// <param name="index"></param>
 		/// <param name="newwyp"></param>
 		public static void Replace(int index,Waypoint newwyp){
-			if(IndexExists(index)){
-				// RemoveAt also deletes the old waypoint's file, so the replacement has to be
-				// saved again or it has no file on disk.
-				RemoveAt(index);
-				myWaypoints.Insert(index,newwyp);
+			lock(myWaypointsLock){
+				if(IndexExists(index)){
+					// RemoveAt also deletes the old waypoint's file, so the replacement has to be
+					// saved again or it has no file on disk. The indexes, the current one too, stay.
+					int current=currentWypID;
+					RemoveAt(index);
+					myWaypoints.Insert(index,newwyp);
+					currentWypID=current;
+				}
 			}
 		}
+		/// <summary>
+		/// Callers hold myWaypointsLock
+		/// </summary>
 		private static bool IndexExists(int index){
 			if(myWaypoints==null) myWaypoints=new List<Waypoint>();
 			if((myWaypoints.Count>0)&&(index>=0)&&(index<myWaypoints.Count)) return true;
@@ -92,12 +118,12 @@ namespace GPSmeter_core
 		/// </summary>
 		public static Waypoint CurrentWaypoint{
 			get{
-				// This reads myWaypoints without creating it, so it throws if nothing has been
-				// added, counted or loaded yet.
-				if(currentWypID>=0 && currentWypID<myWaypoints.Count) {
-					return myWaypoints[currentWypID];
-				} else {
-					return null;
+				lock(myWaypointsLock){
+					if(currentWypID>=0 && currentWypID<Count) {
+						return myWaypoints[currentWypID];
+					} else {
+						return null;
+					}
 				}
 			}
 		}
@@ -111,7 +137,7 @@ namespace GPSmeter_core
 			set{
 				// Any index outside the list, including on an empty list, resets the current
 				// waypoint to none (-1).
-				if(value>=0 && value<myWaypoints.Count) currentWypID=value; 
+				if(value>=0 && value<Count) currentWypID=value; 
 				else currentWypID=-1;
 			}
 		}
@@ -120,7 +146,9 @@ namespace GPSmeter_core
 		/// </summary>
 		/// <param name="filename">filename to export to</param>
 		/// <param name="format">format to export</param>
-		public static void ExportAllTo(string filename, Waypoint.Exporters format){
+		/// <returns>true if done OK</returns>
+		public static bool ExportAllTo(string filename, Waypoint.Exporters format){
+			StreamWriter writer=null;
 			try{
 				StringBuilder sb=new StringBuilder();
 				switch(format){
@@ -128,31 +156,34 @@ namespace GPSmeter_core
 						// Every branch builds the whole document in memory before the file is
 						// opened, so a failure while building leaves any existing file untouched.
 						sb.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?><kml xmlns=""http://earth.google.com/kml/2.1""><Document>");
-						for(int i=0;i<myWaypoints.Count;i++) {
+						for(int i=0;i<Count;i++) {
 							sb.Append(Get(i).ToKMLPlacemark());
 						}
 						sb.Append(@"</Document></kml>");
 						break;
 					case Waypoint.Exporters.GPX:
 						sb.Append(@"<?xml version=""1.0""?><gpx version=""1.0"" creator=""DorsaVia GPSmeterPE"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns=""http://www.topografix.com/GPX/1/0"" xsi:schemaLocation=""http://www.topografix.com/GPX/1/0 http://www.topografix.com/GPX/1/0/gpx.xsd"">");
-						for(int i=0;i<myWaypoints.Count;i++) {
+						for(int i=0;i<Count;i++) {
 							sb.Append(Get(i).ToGPXWaypoint());
 						}
 						sb.Append(@"</gpx>");
 						break;
 					case Waypoint.Exporters.CSV:
-						for(int i=0;i<myWaypoints.Count;i++) {
+						for(int i=0;i<Count;i++) {
 							sb.Append(Get(i).ToCSVRaw());
 							sb.Append("\r\n");
 						}
 						break;
 				}
-				// Failures while writing are swallowed, so the caller gets no sign that the export
-				// did not happen.
-				StreamWriter writer=new StreamWriter(filename,false,Encoding.UTF8);
+				// A failure while writing closes the file and returns false.
+				writer=new StreamWriter(filename,false,Encoding.UTF8);
 				writer.WriteLine(sb.ToString());
 				writer.Close();
-			} catch(Exception){}
+			} catch(Exception){
+				try{ if(writer!=null) writer.Close(); } catch(Exception){}
+				return false;
+			}
+			return true;
 		}
 		/// <summary>
 		/// Check existence of waypoint
@@ -188,16 +219,17 @@ namespace GPSmeter_core
 		public static void ImportFromKML(string filename){
 			myImportFilename=filename;
 			// Import runs on a background thread, so callers should poll IsImporting instead of
-			// reading the list straight away.
+			// reading the list straight away. The flag is raised before the thread starts.
+			isImporting=true;
 			myImportThread=new Thread(new ThreadStart(FromKML));
 			myImportThread.IsBackground=true;
 			myImportThread.Priority=ThreadPriority.BelowNormal;
 			myImportThread.Start();
 		}
 		private static void FromKML(){
-			isImporting=true;
+			XmlTextReader reader=null;
 			try{
-				XmlTextReader reader=new XmlTextReader(myImportFilename);
+				reader=new XmlTextReader(myImportFilename);
 				// Setting XmlResolver to null stops the reader from fetching external DTDs or
 				// entities named in the imported file.
 				reader.XmlResolver=null;
@@ -260,7 +292,7 @@ namespace GPSmeter_core
 				}
 				reader.Close();
 			} catch(Exception){
-
+				if(reader!=null) reader.Close();
 			}
 			isImporting=false;
 		}
@@ -279,12 +311,13 @@ namespace GPSmeter_core
 		/// <param name="filename">waypoint filename</param>
 		/// <returns>true if done ok</returns>
 		public static bool File2Waypoint(string filename){
+			XmlTextReader reader=null;
 			try{
 				// The waypoint keeps the path it was loaded from, so saving it later overwrites
 				// the same file.
 				Waypoint wpt=new Waypoint();
 				wpt.Filename=filename;
-				XmlTextReader reader=new XmlTextReader(filename);
+				reader=new XmlTextReader(filename);
 				reader.XmlResolver=null;
 				reader.WhitespaceHandling=WhitespaceHandling.None;
 				string nodename="";
@@ -335,6 +368,7 @@ namespace GPSmeter_core
 				Add(wpt);
 				return true;
 			} catch(Exception){
+				if(reader!=null) reader.Close();
 				return false;
 			}
 		}
@@ -343,19 +377,22 @@ namespace GPSmeter_core
 		/// Load all waypoints
 		/// </summary>
 		public static void LoadWaypoints(){
+			isloading=true;
 			myLoadingThread=new Thread(new ThreadStart(LoadingThread));
 			myLoadingThread.Priority=ThreadPriority.BelowNormal;
 			myLoadingThread.IsBackground=true;
 			myLoadingThread.Start();
 		}
 		private static void LoadingThread(){
-			isloading=true;
-			if(Directory.Exists(Core.WaypointsPath)){
-				// The list is replaced only when the folder exists; otherwise waypoints already in
-				// memory are kept.
-				myWaypoints=new List<Waypoint>();
-				string[] files=Directory.GetFiles(Core.WaypointsPath,"*.wyp");
-				for(int i=0;i<files.Length;i++) File2Waypoint(files[i]);
+			lock(myWaypointsLock){
+				if(Directory.Exists(Core.WaypointsPath)){
+					// The list is replaced only when the folder exists; otherwise waypoints already in
+					// memory are kept. The first waypoint loaded becomes current.
+					myWaypoints=new List<Waypoint>();
+					currentWypID=-1;
+					string[] files=Directory.GetFiles(Core.WaypointsPath,"*.wyp");
+					for(int i=0;i<files.Length;i++) File2Waypoint(files[i]);
+				}
 			}
 			isloading=false;
 		}
@@ -423,6 +460,7 @@ namespace GPSmeter_core
 		/// Save all waypoints
 		/// </summary>
 		public static void SaveWaypoints(){
+			issaving=true;
 			mySavingThread=new Thread(new ThreadStart(SavingThread));
 			mySavingThread.Priority=ThreadPriority.BelowNormal;
 			// A foreground thread keeps the process alive until every waypoint file has been
@@ -431,7 +469,6 @@ namespace GPSmeter_core
 			mySavingThread.Start();
 		}
 		private static void SavingThread(){
-			issaving=true;
 			if(!Directory.Exists(Core.WaypointsPath)) Directory.CreateDirectory(Core.WaypointsPath);
 			// Count and Get are re-evaluated on each pass, so waypoints added or removed during
 			// the save change what is written.
