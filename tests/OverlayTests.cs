@@ -49,10 +49,18 @@ namespace Tests
 			Assert.True(ol.SaveToFile(file));
 			OverlayImage back = new OverlayImage();
 			back.LoadFromFile(file);
-			Assert.True(Wait.Until(() => back.CanCalculateCoordinates && !back.IsLoading));
+			Assert.True(Wait.Until(() => !back.IsLoading));
 			Assert.Equal("valley", back.Name);
 			Assert.Equal(2, back.CalibrationPoint_Count);
 			AssertCalibrated(back);
+
+			// A pair on one row or column gives no scale on that axis; the other pairs still do.
+			OverlayImage three = new OverlayImage();
+			three.Image = new Bitmap(400, 200);
+			three.CalibrationPoint_Add(Calibration(100, 50, 48.0, 16.0));
+			three.CalibrationPoint_Add(Calibration(300, 150, 47.0, 17.0));
+			three.CalibrationPoint_Add(Calibration(300, 50, 48.0, 17.0));
+			AssertCalibrated(three);
 		}
 	}
 }

@@ -205,7 +205,8 @@ namespace GPSmeter_core
             if (CanCalculateCoordinates)
             {
                 // The corners are the average of one estimate per pair of calibration points. For
-                // n points that is n*(n-1)/2 estimates, which is the divisor num used below.
+                // n points that is up to n*(n-1)/2 estimates on each axis, counted in numLat and
+                // numLon below.
                 latMin = 0;
                 latMax = 0;
                 lonMin = 0;
@@ -218,7 +219,7 @@ namespace GPSmeter_core
 
                 double lat, lon;
                 int pd;
-                int num = 0;
+                int numLat = 0, numLon = 0;
                 for (int i = 0; i < myPoints.Count - 1; i++)
                 {
                     for (int j = 1 + i; j < myPoints.Count; j++)
@@ -230,24 +231,31 @@ namespace GPSmeter_core
                         // 0.01*100 = 11 and latMin = 10 - 0.01*300 = 7.
                         lat = Math.Abs(myPoints[i].Latitude - myPoints[j].Latitude);
                         // pd is the absolute pixel distance. A pair sharing the same Y (or the
-                        // same X below) has pd 0, and the double division then gives no finite
-                        // value, which flows into the average.
+                        // same X below) has pd 0 and gives no scale on that axis, so it is left
+                        // out of that axis's average.
                         pd = myPoints[i].ImagePoint.Y - myPoints[j].ImagePoint.Y;
                         if (pd < 0) pd = myPoints[j].ImagePoint.Y - myPoints[i].ImagePoint.Y;
-                        latMin += myPoints[i].Latitude - lat * (myImage.Height - myPoints[i].ImagePoint.Y) / pd;
-                        latMax += myPoints[i].Latitude + lat * (myPoints[i].ImagePoint.Y) / pd;
+                        if (pd != 0)
+                        {
+                            latMin += myPoints[i].Latitude - lat * (myImage.Height - myPoints[i].ImagePoint.Y) / pd;
+                            latMax += myPoints[i].Latitude + lat * (myPoints[i].ImagePoint.Y) / pd;
+                            numLat++;
+                        }
                         lon = Math.Abs(myPoints[i].Longitude - myPoints[j].Longitude);
                         pd = myPoints[i].ImagePoint.X - myPoints[j].ImagePoint.X;
                         if (pd < 0) pd = myPoints[j].ImagePoint.X - myPoints[i].ImagePoint.X;
-                        lonMin += myPoints[i].Longitude - lon * (myPoints[i].ImagePoint.X) / pd;
-                        lonMax += myPoints[i].Longitude + lon * (myImage.Width - myPoints[i].ImagePoint.X) / pd;
-                        num++;
+                        if (pd != 0)
+                        {
+                            lonMin += myPoints[i].Longitude - lon * (myPoints[i].ImagePoint.X) / pd;
+                            lonMax += myPoints[i].Longitude + lon * (myImage.Width - myPoints[i].ImagePoint.X) / pd;
+                            numLon++;
+                        }
                     }
                 }
-                latMin /= num;
-                latMax /= num;
-                lonMin /= num;
-                lonMax /= num;
+                latMin /= numLat;
+                latMax /= numLat;
+                lonMin /= numLon;
+                lonMax /= numLon;
             }
         }
 
@@ -485,7 +493,11 @@ namespace GPSmeter_core
             // Waiting for a running load keeps only one loader thread at a time. It also stops
             // loadFilename from being replaced while that load reads it.
             if (loadingThread != null) loadingThread.Join();
+            // A load replaces the picture and the calibration points held so far.
+            Reset();
             loadFilename = filename;
+            // Raised before the thread starts, so a caller polling it at once waits for the load.
+            IsLoading = true;
             loadingThread = new Thread(new ThreadStart(LoadingRunner));
             // As a background thread, a load does not keep the application alive on exit.
             loadingThread.IsBackground = true;
@@ -499,10 +511,11 @@ namespace GPSmeter_core
         public void LoadingRunner()
         {
             IsLoading = true;
+            XmlTextReader xmlreader = null;
             try
             {
                 CalibrationPoint calPoint = null;
-                XmlTextReader xmlreader = new XmlTextReader(loadFilename);
+                xmlreader = new XmlTextReader(loadFilename);
                 // With no resolver, the reader never fetches external DTDs or entities named in
                 // the file.
                 xmlreader.XmlResolver = null;
@@ -586,6 +599,7 @@ namespace GPSmeter_core
             }
             catch (Exception)
             {
+                if (xmlreader != null) xmlreader.Close();
             }
             // This is reached after success or any failure, so pollers always see loading end.
             // After a failure the overlay holds whatever was read up to that point.
