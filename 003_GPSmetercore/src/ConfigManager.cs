@@ -334,13 +334,14 @@ namespace GPSmeter_core
 			// it.
 			ownername = Core.ReadOwnerinformation();
 
+			XmlTextReader reader = null;
 			try
 			{
 				// load them
 				//
 				if (File.Exists(configfile)) firststart = false;
 
-				XmlTextReader reader = new XmlTextReader(configfile);
+				reader = new XmlTextReader(configfile);
 				// No external resources are resolved while reading the file.
 				reader.XmlResolver = null;
 				string laststart = "-";
@@ -527,7 +528,7 @@ namespace GPSmeter_core
 				}			
 				reader.Close();
 			}
-			catch(Exception) {}
+			catch(Exception) { if (reader != null) reader.Close(); }
 		}
 		#endregion
 

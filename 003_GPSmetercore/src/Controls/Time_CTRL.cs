@@ -76,8 +76,8 @@ namespace GPSmeter_core.Controls
 
 			string val = "["+bottom+"]\r\n["+nomoveval+"]";
 			SizeF sz = gfx.MeasureString(val, tahomabold_11);
-			gfx.DrawString(val, tahomabold_11, new SolidBrush(Color.White), (int)((Width-siz.Width) / 2)+1, Height - (int)siz.Height - 6 - (int)sz.Height + 1);
-			gfx.DrawString(val, tahomabold_11, new SolidBrush(ForeColor), (int)((Width-siz.Width) / 2), Height - (int)siz.Height - 6 - (int)sz.Height );
+			gfx.DrawString(val, tahomabold_11, new SolidBrush(Color.White), (int)((Width-sz.Width) / 2)+1, Height - (int)siz.Height - 6 - (int)sz.Height + 1);
+			gfx.DrawString(val, tahomabold_11, new SolidBrush(ForeColor), (int)((Width-sz.Width) / 2), Height - (int)siz.Height - 6 - (int)sz.Height );
 
 			e.Graphics.DrawImage(img, 0, 0);
 			tahomabold_7.Dispose();

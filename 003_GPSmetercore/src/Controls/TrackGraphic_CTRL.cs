@@ -138,6 +138,8 @@ namespace GPSmeter_core.Controls
         {
           components.Dispose();
         }
+        // The timer is not in components, so it is stopped and freed here.
+        if( disposing ) myTimer.Dispose();
         base.Dispose( disposing );
       }
      #endregion
@@ -296,7 +298,8 @@ namespace GPSmeter_core.Controls
     /// </summary>
     public void Unzoom()
     {
-      if( MeasurementsManager.CurrentMeasurement != null &&  MeasurementsManager.CurrentMeasurement.Count > 0 )
+      // The bounding box exists only for a track of three points or more, the ones that are drawn.
+      if( MeasurementsManager.CurrentMeasurement != null &&  MeasurementsManager.CurrentMeasurement.Count > 2 )
       {
         center = new Position( new Latitude( minTrackLat + ( maxTrackLat - minTrackLat ) / 2.0 ) , new Longitude( minTrackLon + ( maxTrackLon - minTrackLon ) / 2.0 ) );
         radius = new Position( new Latitude( minTrackLat ) , new Longitude( minTrackLon ) ).DistanceTo( new Position( new Latitude( maxTrackLat ) , new Longitude( maxTrackLon ) ) );
@@ -394,13 +397,16 @@ namespace GPSmeter_core.Controls
 
     public void SetOverlayImage( OverlayImage oi )
     {
+      // A running overlay render still reads the old overlay, so it is waited for first.
+      if( overlayThread != null ) overlayThread.Join();
       if( ol != null ) 
       { ol.Dispose(); ol = null; RedrawOverlay(); }
       ol = oi;
     }
     public void HideOverlayImage()
     {
-      ol.Dispose();
+      if( overlayThread != null ) overlayThread.Join();
+      if( ol != null ) ol.Dispose();
       ol = null;
       RedrawOverlay();
     }
@@ -433,6 +439,7 @@ namespace GPSmeter_core.Controls
           g.DrawString( LanguageManager.GetText( "Live view!" ) , f , new SolidBrush( Color.Red ) , (int)( Width - size.Width ) - 1 , Height - size.Height - 1 );
         }
 
+        f.Dispose();
         f = new Font( FontFamily.GenericSansSerif , 7 , FontStyle.Regular );
         SizeF sizeMode = g.MeasureString( CurrentModeString , f );
         if( CurrentModeImage != null )
@@ -681,7 +688,7 @@ namespace GPSmeter_core.Controls
             // A plain tap zooms in around the tapped point by halving the radius, before
             // RecalculateValues snaps it.
             center = ReverseConvertPosition( ConvertFromScreenpoint( new Point( e.X , e.Y ) ) );
-            radius = Distance.FromMeters( Radius.Value / 2.0 );
+            radius = Distance.FromMeters( Radius.ToMeters().Value / 2.0 );
             RecalculateValues();
           }
           else 
@@ -832,6 +839,8 @@ namespace GPSmeter_core.Controls
           {
             increment = MeasurementsManager.CurrentMeasurement.Count / drawingTrackMAX;
           }
+          // The progress bar runs over the point indexes, so its end is the point count.
+          drawingTrackMAX = MeasurementsManager.CurrentMeasurement.Count;
 
           int a = 0;
           Point point;
@@ -885,7 +894,7 @@ namespace GPSmeter_core.Controls
         }
         redraw = true;
       }
-      catch( Exception ) { }
+      catch( Exception ) { drawingTrackCURRENT = -1; }
     }
 
     private void RedrawWaypoints()
