@@ -42,7 +42,8 @@ namespace Tests
 			Thread.Sleep(3500);
 			MeasurementsManager.StopCurrent();
 
-			Assert.Equal(Measurement.MeasurementStatus.Stopped, m.Status);
+			// Stopping starts a save, which shows Saving until it is done.
+			Assert.True(Wait.Until(() => m.Status == Measurement.MeasurementStatus.Stopped));
 			Assert.True(m.Count >= 2);
 			Assert.True(m.MeteringTime >= TimeSpan.FromSeconds(3));
 			Assert.Equal(47.3769, m.First.Latitude.DecimalDegrees, 3);
