@@ -77,7 +77,7 @@ namespace GPSmeter_core
 			// ground-route setting changes are not comparable.
 			if(ConfigManager.showgndroutes) dist=MeasurementsManager.CalculateDistance2D(myLatitude.DecimalDegrees,myLongitude.DecimalDegrees,point.Latitude.DecimalDegrees,point.Longitude.DecimalDegrees);
 			else dist=MeasurementsManager.CalculateDistance3D(myLatitude.DecimalDegrees,myLongitude.DecimalDegrees,myAltitude.ToMeters().Value,point.Latitude.DecimalDegrees,point.Longitude.DecimalDegrees,point.Altitude.ToMeters().Value);
-			return new Distance(dist,DistanceUnit.Meter);
+			return new Distance(dist,DistanceUnit.Meters);
 		}
 		/// <summary>
 		/// Latitude
@@ -153,7 +153,7 @@ namespace GPSmeter_core
 				string[] values=s.Trim().Split(",".ToCharArray());
 				Latitude l0=new Latitude(Core.PrepareDoubleFromLoad(values[0]));
 				Longitude lon0=new Longitude(Core.PrepareDoubleFromLoad(values[1]));
-				Distance alt=new Distance(Core.PrepareDoubleFromLoad(values[2]),DistanceUnit.Meter);
+				Distance alt=new Distance(Core.PrepareDoubleFromLoad(values[2]),DistanceUnit.Meters);
 				Speed spd=new Speed(Core.PrepareDoubleFromLoad(values[3]),SpeedUnit.MetersPerSecond);
 				DateTime ts;
 				// Older DB lines have five fields and no heading; those points load with a heading

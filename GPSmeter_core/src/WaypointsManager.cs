@@ -283,7 +283,7 @@ namespace GPSmeter_core
 									lon=new Longitude(Core.PrepareDoubleFromLoad(value[0]));
 									// When altitude is missing, the exception leaves latitude and
 									// longitude set and alt keeps its previous value.
-									alt=new Distance(Core.PrepareDoubleFromLoad(value[2]),DistanceUnit.Meter);
+									alt=new Distance(Core.PrepareDoubleFromLoad(value[2]),DistanceUnit.Meters);
 								} catch(Exception){
 								}
 								break;
@@ -341,7 +341,7 @@ namespace GPSmeter_core
 								wpt.Longitude=new	Longitude(Core.PrepareDoubleFromLoad(reader.Value.Trim()));
 								break;
 							case "altitude":
-								wpt.Altitude=new Distance(Core.PrepareDoubleFromLoad(reader.Value.Trim()),DistanceUnit.Meter);
+								wpt.Altitude=new Distance(Core.PrepareDoubleFromLoad(reader.Value.Trim()),DistanceUnit.Meters);
 								break;
 						}
 					}

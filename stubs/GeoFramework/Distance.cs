@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace GeoFramework
 {
-	public enum DistanceUnit { Meters, Meter = Meters, Kilometers, Feet, StatuteMiles, NauticalMiles }
+	public enum DistanceUnit { Meters, Kilometers, Feet, StatuteMiles, NauticalMiles }
 
 	public struct Distance
 	{
