@@ -826,7 +826,7 @@ namespace GPSmeter_core
                     sw.WriteLine("'distance2D';'" + Core.PrepareForSave(Distance2D.ToMeters().Value) + "'");
                     // The count is stored before the points so that a header-only load can stop at
                     // this line.
-                    sw.WriteLine("'count';'" + Core.PrepareForSave((double)Count) + "'");
+                    sw.WriteLine("'count';'" + Core.PrepareForSave(Count) + "'");
                     StringBuilder sb = new StringBuilder();
                     for (int i = 0; i < Count; i++)
                     {
@@ -871,11 +871,9 @@ namespace GPSmeter_core
                 // by zero.
                 if (Count > 1)
                 {
-                    double duration = 0;
-                    // One tick is 100 ns, so dividing by 10,000,000 gives seconds. For example,
-                    // 1500 m in 600 s gives 2.5 m/s. Both averages use the ground distance,
-                    // whatever showgndroutes is set to.
-                    duration = MeteringTime.Ticks / 10000000.0;
+                    // For example, 1500 m in 600 s gives 2.5 m/s. Both averages use the ground
+                    // distance, whatever showgndroutes is set to.
+                    double duration = MeteringTime.Ticks / (double)TimeSpan.TicksPerSecond;
                     if (duration == 0)
                         return GeoFramework.Speed.AtRest;
                     else
@@ -895,10 +893,9 @@ namespace GPSmeter_core
             {
                 if (Count > 1)
                 {
-                    double duration = 0;
                     // The time spent not moving is excluded. With 600 s in total and 100 s
                     // standing still, 1500 m gives 3 m/s.
-                    duration = MeteringTime.Subtract(NoMoveTime).Ticks / 10000000.0;
+                    double duration = MeteringTime.Subtract(NoMoveTime).Ticks / (double)TimeSpan.TicksPerSecond;
                     if (duration == 0)
                         return GeoFramework.Speed.AtRest;
                     else

@@ -377,11 +377,7 @@ namespace GPSmeter_core
             {
                 // Only the decimal separator is returned. Loading uses it to turn the file's "."
                 // back into the current culture's format.
-                NumberFormatInfo numberFormatInfo = CultureInfo.CurrentCulture.NumberFormat;
-                string decimalSeparator = numberFormatInfo.NumberDecimalSeparator;
-                string groupSeparator = numberFormatInfo.NumberGroupSeparator;
-                string negativeSign = numberFormatInfo.NegativeSign;
-                return decimalSeparator;
+                return CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             }
         }
 
@@ -461,11 +457,8 @@ namespace GPSmeter_core
                         // The picture is embedded as base64 JPEG inside CDATA. JPEG is lossy, so
                         // each save and reload cycle re-compresses the picture.
                         myImage.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        StringBuilder sb = new StringBuilder();
                         Base64Encoder encoder = new Base64Encoder(ms.ToArray());
-                        char[] charArray = encoder.GetEncoded();
-                        for (int i = 0; i < charArray.Length; i++) sb.Append(charArray[i]);
-                        XmlCDataSection cdata = doc.CreateCDataSection(sb.ToString());
+                        XmlCDataSection cdata = doc.CreateCDataSection(new string(encoder.GetEncoded()));
                         nodeImage.AppendChild(cdata);
                         nodeOverlay.AppendChild(nodeImage);
                     }
@@ -573,8 +566,7 @@ namespace GPSmeter_core
                                 break;
                             case "image":
                                 xmlreader.Read();
-                                StringBuilder sb = new StringBuilder(xmlreader.Value.Trim());
-                                string txt = sb.ToString();
+                                string txt = xmlreader.Value.Trim();
                                 // Progress is the character count of the base64 text. LoadingValue
                                 // ends at Length - 1, not at LoadingMaxValue.
                                 LoadingMaxValue = txt.Length;

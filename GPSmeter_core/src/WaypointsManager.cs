@@ -348,16 +348,10 @@ namespace GPSmeter_core
 					if(reader.NodeType==XmlNodeType.CDATA){
 						switch(nodename){
 							case "image":
-		                       	// The image is stored as Base64 in a CDATA section, the form
-		                       	// Waypoint2File writes it in.
-		                       	StringBuilder builder=new StringBuilder(reader.Value.Trim());
-                		       	string s=builder.ToString();
-                       			char[] InChars=new Char[s.Length];
-		                       	for(int i=0;i<s.Length;i++){
-        		                    InChars[i]=s[i];
-                		        }
-		                       	Base64Decoder imgDecoder=new Base64Decoder(InChars);
-		                       	wpt.Image=new System.Drawing.Bitmap(new System.IO.MemoryStream(imgDecoder.GetDecoded()));
+								// The image is stored as Base64 in a CDATA section, the form
+								// Waypoint2File writes it in.
+								Base64Decoder imgDecoder=new Base64Decoder(reader.Value.Trim().ToCharArray());
+								wpt.Image=new System.Drawing.Bitmap(new System.IO.MemoryStream(imgDecoder.GetDecoded()));
 								break;	
 						}
 					}
@@ -440,11 +434,8 @@ namespace GPSmeter_core
 						XmlNode nImage=doc.CreateElement("image");
 						System.IO.MemoryStream ms=new System.IO.MemoryStream();
 						waypoint.Image.Save(ms,System.Drawing.Imaging.ImageFormat.Jpeg);
-						StringBuilder sbuilder=new StringBuilder();
 						Base64Encoder imgEncoder=new Base64Encoder(ms.ToArray());
-						char[] outchars=imgEncoder.GetEncoded();
-						for(int i=0;i<outchars.Length;i++) sbuilder.Append(outchars[i]);
-						XmlCDataSection imgCDATA=doc.CreateCDataSection(sbuilder.ToString());
+						XmlCDataSection imgCDATA=doc.CreateCDataSection(new string(imgEncoder.GetEncoded()));
 						nImage.AppendChild(imgCDATA);
 						nWaypoint.AppendChild(nImage);
 					} catch(Exception){}

@@ -92,7 +92,7 @@ namespace PMCInstaller
             RegistryKey key = Registry.LocalMachine.OpenSubKey(CEAPPMGR_PATH);
             // A null name reads the key's unnamed default value, which holds the executable's full
             // path.
-            String CEAppMgrPath = (string)key.GetValue((string)null);
+            String CEAppMgrPath = (string)key.GetValue(null);
             key.Close();
             // The path is quoted so a folder with spaces reaches the manager as one argument. The
             // call does not wait, so the manager may still be running when AfterInstall clears the
