@@ -614,8 +614,8 @@ namespace GPSmeter_core
         /// </summary>
         private void LoadRunner()
         {
-            // Setting the status through the property marks the measurement as Changed. Line 660
-            // clears that flag again once loading has finished.
+            // Setting the status through the property marks the measurement as Changed. The end of
+            // this method clears that flag again once loading has finished.
             Status = MeasurementStatus.Loading;
             MeasurementStatus measoldStatus = MeasurementStatus.New;
             try

@@ -162,10 +162,10 @@ namespace GPSmeter_core
             if (myMeasurements == null)
                 myMeasurements = new List<Measurement>();
 
-            for (int num = 0; num < myMeasurements.Count; num++)
+            for (int i = 0; i < myMeasurements.Count; i++)
             {
-                if (myMeasurements[num].Status == Measurement.MeasurementStatus.Running)
-                    myMeasurements[num].Add(mp);
+                if (myMeasurements[i].Status == Measurement.MeasurementStatus.Running)
+                    myMeasurements[i].Add(mp);
             }
         }
         static void AddMeteringTime(TimeSpan ts)
@@ -173,10 +173,10 @@ namespace GPSmeter_core
             if (myMeasurements == null)
                 myMeasurements = new List<Measurement>();
 
-            for (int num = 0; num < myMeasurements.Count; num++)
+            for (int i = 0; i < myMeasurements.Count; i++)
             {
-                if (myMeasurements[num].Status == Measurement.MeasurementStatus.Running)
-                    myMeasurements[num].AddMeteringTime(ts);
+                if (myMeasurements[i].Status == Measurement.MeasurementStatus.Running)
+                    myMeasurements[i].AddMeteringTime(ts);
             }
         }
         static void AddNoMoveTime(TimeSpan ts)
@@ -184,10 +184,10 @@ namespace GPSmeter_core
             if (myMeasurements == null)
                 myMeasurements = new List<Measurement>();
 
-            for (int num = 0; num < myMeasurements.Count; num++)
+            for (int i = 0; i < myMeasurements.Count; i++)
             {
-                if (myMeasurements[num].Status == Measurement.MeasurementStatus.Running)
-                    myMeasurements[num].AddNoMoveTime(ts);
+                if (myMeasurements[i].Status == Measurement.MeasurementStatus.Running)
+                    myMeasurements[i].AddNoMoveTime(ts);
             }
         }
 
@@ -359,10 +359,10 @@ namespace GPSmeter_core
                 myMeasurements = new List<Measurement>();
                 string[] filenames = Directory.GetFiles(pathToLoad, "*.msr");
 
-                for (int num = 0; num < filenames.Length; num++)
+                for (int i = 0; i < filenames.Length; i++)
                 {
                     Measurement mes = new Measurement();
-                    mes.Load(filenames[num]);
+                    mes.Load(filenames[i]);
                     // Add inserts at the front, so the final order is the reverse of the order
                     // GetFiles returned, and the current selection ends on the last file read.
                     Add(mes);
@@ -397,8 +397,8 @@ namespace GPSmeter_core
         {
             // Count is read every pass, so measurements added or removed while saving change what
             // gets saved.
-            for (int num = 0; num < Count; num++)
-                Get(num).Save(true,true);
+            for (int i = 0; i < Count; i++)
+                Get(i).Save(true,true);
 
             issaving = false;
         }

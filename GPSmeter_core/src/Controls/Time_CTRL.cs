@@ -60,32 +60,32 @@ namespace GPSmeter_core.Controls
 			// initialize and clear screen
 			Image img = new Bitmap(Width, Height);
 			Graphics gfx = Graphics.FromImage(img);
-			Font tahomabold_7 = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Bold);
-			Font tahomabold_11 = new Font(FontFamily.GenericSansSerif, 11, FontStyle.Bold);
-			Font tahomabold_14 = new Font(FontFamily.GenericSansSerif, 14, FontStyle.Bold);
+			Font headerFont = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Bold);
+			Font blockFont = new Font(FontFamily.GenericSansSerif, 11, FontStyle.Bold);
+			Font timeFont = new Font(FontFamily.GenericSansSerif, 14, FontStyle.Bold);
 			
 			gfx.FillRectangle(new SolidBrush(BackColor), 0, 0, Width-1, Height-1);
 			gfx.DrawRectangle(new Pen(ForeColor), 0, 0, Width, Height);
-			gfx.DrawString(this.header.ToUpper(), tahomabold_7, new SolidBrush(Color.White), 3, 2);
-			gfx.DrawString(this.header.ToUpper(), tahomabold_7, new SolidBrush(ForeColor), 2f, 1f);
+			gfx.DrawString(this.header.ToUpper(), headerFont, new SolidBrush(Color.White), 3, 2);
+			gfx.DrawString(this.header.ToUpper(), headerFont, new SolidBrush(ForeColor), 2f, 1f);
 
-			SizeF siz = gfx.MeasureString(this.timeval, tahomabold_14);
-			gfx.DrawString(this.timeval, tahomabold_14, new SolidBrush(Color.White), (int)((Width-siz.Width) / 2)+1, Height - (int)siz.Height - 2 + 1);
-			gfx.DrawString(this.timeval, tahomabold_14, new SolidBrush(ForeColor), (int)((Width-siz.Width) / 2), Height - (int)siz.Height - 2 );
-			gfx.DrawLine(new Pen(ForeColor), (Width/12), Height - (int)siz.Height - 4, Width - (Width/12), Height - (int)siz.Height - 4 );
+			SizeF timeSize = gfx.MeasureString(this.timeval, timeFont);
+			gfx.DrawString(this.timeval, timeFont, new SolidBrush(Color.White), (int)((Width-timeSize.Width) / 2)+1, Height - (int)timeSize.Height - 2 + 1);
+			gfx.DrawString(this.timeval, timeFont, new SolidBrush(ForeColor), (int)((Width-timeSize.Width) / 2), Height - (int)timeSize.Height - 2 );
+			gfx.DrawLine(new Pen(ForeColor), (Width/12), Height - (int)timeSize.Height - 4, Width - (Width/12), Height - (int)timeSize.Height - 4 );
 
 			string val = "["+bottom+"]\r\n["+nomoveval+"]";
-			SizeF sz = gfx.MeasureString(val, tahomabold_11);
-			gfx.DrawString(val, tahomabold_11, new SolidBrush(Color.White), (int)((Width-sz.Width) / 2)+1, Height - (int)siz.Height - 6 - (int)sz.Height + 1);
-			gfx.DrawString(val, tahomabold_11, new SolidBrush(ForeColor), (int)((Width-sz.Width) / 2), Height - (int)siz.Height - 6 - (int)sz.Height );
+			SizeF blockSize = gfx.MeasureString(val, blockFont);
+			gfx.DrawString(val, blockFont, new SolidBrush(Color.White), (int)((Width-blockSize.Width) / 2)+1, Height - (int)timeSize.Height - 6 - (int)blockSize.Height + 1);
+			gfx.DrawString(val, blockFont, new SolidBrush(ForeColor), (int)((Width-blockSize.Width) / 2), Height - (int)timeSize.Height - 6 - (int)blockSize.Height );
 
 			e.Graphics.DrawImage(img, 0, 0);
-			tahomabold_7.Dispose();
-			tahomabold_7 = null;
-			tahomabold_11.Dispose();
-			tahomabold_11 = null;
-			tahomabold_14.Dispose();
-			tahomabold_14 = null;
+			headerFont.Dispose();
+			headerFont = null;
+			blockFont.Dispose();
+			blockFont = null;
+			timeFont.Dispose();
+			timeFont = null;
 			gfx.Dispose();
 			gfx = null;
 			img.Dispose();

@@ -210,14 +210,14 @@ namespace GPSmeter_core.Controls
     {
       if( center != null )
       {
-				double value = radius.ToMeters().Value / 4.0;
-				int value2 = 0;
-				if( value < GPSinterface.CurrentHorizontalPositionError.ToMeters().Value )
-				{ value2 = (int)Math.Round( GPSinterface.CurrentHorizontalPositionError.ToMeters().Value / 5.0 , 0 ); }
-	      else { value2 = (int)Math.Round( value / 5.0 , 0 ); }
+				double quarterRadius = radius.ToMeters().Value / 4.0;
+				int quarterSteps = 0;
+				if( quarterRadius < GPSinterface.CurrentHorizontalPositionError.ToMeters().Value )
+				{ quarterSteps = (int)Math.Round( GPSinterface.CurrentHorizontalPositionError.ToMeters().Value / 5.0 , 0 ); }
+	      else { quarterSteps = (int)Math.Round( quarterRadius / 5.0 , 0 ); }
 	      // Keeps the radius from collapsing to zero; the smallest radius is 20 m.
-	      if( value2 == 0 ) value2 = 1;
-				radius = new Distance ( value2 * 5 * 4 , DistanceUnit.Meters );
+	      if( quarterSteps == 0 ) quarterSteps = 1;
+				radius = new Distance ( quarterSteps * 5 * 4 , DistanceUnit.Meters );
 				if( radius.ToKilometers().Value > 6000.0 ) radius = new Distance( 6000.0 , DistanceUnit.Kilometers );
         // The bitmap spans the center plus or minus radius in each direction, so myWidth pixels
         // cover 2 × radius.
